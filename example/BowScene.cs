@@ -19,6 +19,8 @@ namespace Example
         public static BowScene Build()
         {
             BowScene scene = new BowScene();
+            scene.BowHand = Host.Hand("LeftHand", false);
+            scene.DrawHand = Host.Hand("RightHand", true);
             GameObject root = Host.Root("Bow");
             Bow bow = root.AddComponent<Bow>();
             bow.ArrowRest = Host.Child(root, "ArrowRest", Vector3.zero).transform;
@@ -50,8 +52,6 @@ namespace Example
             root.SetActive(true);
 
             scene.Bow = bow;
-            scene.BowHand = Host.Hand("LeftHand", false);
-            scene.DrawHand = Host.Hand("RightHand", true);
             scene.BowHand.Grab(bow);
             scene.ArrowWrapper = Host.ArrowPrefab();
             return scene;
@@ -88,7 +88,7 @@ namespace Example
             }
         }
 
-        /// <summary>Draws the held string back to the given distance behind its rest over a quarter second, then holds it a frame.</summary>
+        /// <summary>Draws the held string back to the given distance behind its rest over a quarter second.</summary>
         public void DrawTo(float distance)
         {
             Vector3 from = DrawHand.Input.Pos;
@@ -98,7 +98,6 @@ namespace Example
                 Host.MoveHand(DrawHand, from + (to - from) * (i / 16f));
                 Host.Run(Host.Frame);
             }
-            Host.Run(Host.Frame);
         }
 
         public float LimbDegrees()

@@ -20,6 +20,8 @@ namespace Example
         public static CrossbowScene Build()
         {
             CrossbowScene scene = new CrossbowScene();
+            scene.Hand = Host.Hand("LeftHand", false);
+            scene.OtherHand = Host.Hand("RightHand", true);
             GameObject root = Host.Root("Crossbow");
             Crossbow crossbow = root.AddComponent<Crossbow>();
             crossbow.Audio = root.AddComponent<AudioSource>();
@@ -38,8 +40,6 @@ namespace Example
             root.SetActive(true);
 
             scene.Crossbow = crossbow;
-            scene.Hand = Host.Hand("LeftHand", false);
-            scene.OtherHand = Host.Hand("RightHand", true);
             scene.Hand.Grab(crossbow);
             scene.ArrowWrapper = Host.ArrowPrefab();
             return scene;

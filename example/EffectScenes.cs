@@ -126,7 +126,7 @@ namespace Example
         }
 
         /// <summary>A rifle whose chamber holds an unspent round, with the cooldown sound on it.</summary>
-        public static CooldownSound BuildCooldown()
+        public static CooldownSound BuildCooldown(int minShots, int maxShots)
         {
             GameObject root = Host.Root("Rifle");
             ClosedBoltWeapon rifle = root.AddComponent<ClosedBoltWeapon>();
@@ -134,8 +134,8 @@ namespace Example
             rifle.Chamber.IsFull = true;
             CooldownSound cooldown = root.AddComponent<CooldownSound>();
             cooldown.audioClips = new AudioClip[] { Host.Clip("barrel hiss", 1f), Host.Clip("barrel tick", 1f) };
-            cooldown.minShots = 3;
-            cooldown.maxShots = 5;
+            cooldown.minShots = minShots;
+            cooldown.maxShots = maxShots;
             cooldown.minDelay = 0.25f;
             cooldown.maxDelay = 0.5f;
             cooldown.resetTime = 1f;
@@ -155,7 +155,7 @@ namespace Example
 
         public static void Cooldown()
         {
-            CooldownSound cooldown = BuildCooldown();
+            CooldownSound cooldown = BuildCooldown(3, 5);
             for (int burst = 1; burst <= 2; burst++)
             {
                 Host.Say("burst " + burst + ": 6 shots an eighth of a second apart");

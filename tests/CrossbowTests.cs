@@ -30,7 +30,6 @@ namespace Tests
 
             Assert.True(m_scene.GrabHandle());
             m_scene.PullHandle(0.16f);
-            m_scene.PullHandle(0.16f);
             float cock = Crossbow.Cock01;
             Assert.Equal(0.16f / Crossbow.CockTravel, cock, 3);
             Assert.Equal(-0.3f + Crossbow.CockTravel * (1f - cock), Crossbow.Carriage.position.z, 4);
@@ -43,7 +42,6 @@ namespace Tests
                 Assert.True(Vector3.Angle(link.Bone.rotation * link.RestDir, link.Target.position - link.Bone.position) < 0.1f);
             Assert.Equal(Crossbow.Carriage.position, Crossbow.StringLine.GetPosition(1));
 
-            m_scene.PullHandle(0.32f);
             m_scene.PullHandle(0.32f);
             Assert.False(Crossbow.Handle.IsHeld);
             Assert.False(Crossbow.IsLocked);
@@ -59,7 +57,6 @@ namespace Tests
         public void LetGoBeforeTheCatchItDriftsBackToRelaxed()
         {
             m_scene.GrabHandle();
-            m_scene.PullHandle(0.16f);
             m_scene.PullHandle(0.16f);
             float cock = Crossbow.Cock01;
             m_scene.OtherHand.Release();
@@ -151,18 +148,23 @@ namespace Tests
             Host.Run(0.125f);
             TakeLog();
 
+            // A hand that updates after the crossbow sees the trigger only once it has locked.
+            FVRViveHand late = Host.Hand("LateHand", false);
+            m_scene.Hand.Release();
+            late.Grab(Crossbow);
             m_scene.GrabHandle();
             for (float pull = 0.02f; m_scene.OtherHand.CurrentInteractable != null; pull += 0.02f)
                 m_scene.PullHandle(pull);
-            m_scene.Hand.Input.TriggerFloat = 1f;
+            late.Input.TriggerFloat = 1f;
             Arrow arrow = m_scene.LayArrow();
             Host.Run(Host.Frame);
             Assert.True(Crossbow.IsLocked);
             Assert.Equal(0f, arrow.Velocity.magnitude);
             Assert.Equal(0, Count(TakeLog(), "plays click"));
-            m_scene.Hand.Input.TriggerFloat = 0f;
+            late.Input.TriggerFloat = 0f;
             Host.Run(Host.Frame);
-            m_scene.PullTrigger();
+            late.Input.TriggerFloat = 1f;
+            Host.Run(Host.Frame);
             Assert.Equal(Crossbow.BoltSpeed, arrow.Velocity.magnitude, 3);
         }
 

@@ -119,13 +119,9 @@ namespace Tests
         [Fact]
         public void CooldownPlaysOneClipAfterTheDrawnNumberOfShots()
         {
-            CooldownSound cooldown = EffectScenes.BuildCooldown();
-            cooldown.minShots = 3;
-            cooldown.maxShots = 3;
+            CooldownSound cooldown = EffectScenes.BuildCooldown(3, 3);
             cooldown.minDelay = 0.25f;
             cooldown.maxDelay = 0.25f;
-            // A gap past resetTime starts the burst with a threshold drawn from the new limits.
-            Host.Run(1.5f);
             for (int i = 0; i < 3; i++)
                 EffectScenes.Shoot(cooldown.weapon);
             Assert.Equal(0, Count(TakeLog(), "[audio]"));
@@ -136,10 +132,7 @@ namespace Tests
         [Fact]
         public void CooldownDropsTriggersWhileASoundWaitsAndStartsABurstAfterAGap()
         {
-            CooldownSound cooldown = EffectScenes.BuildCooldown();
-            cooldown.minShots = 2;
-            cooldown.maxShots = 2;
-            Host.Run(1.5f);
+            CooldownSound cooldown = EffectScenes.BuildCooldown(2, 2);
             for (int i = 0; i < 6; i++)
                 EffectScenes.Shoot(cooldown.weapon);
             Host.Run(2f);
@@ -150,6 +143,20 @@ namespace Tests
             EffectScenes.Shoot(cooldown.weapon);
             Host.Run(2f);
             Assert.Equal(0, Count(TakeLog(), "[audio]"));
+        }
+
+        [Fact]
+        public void CooldownThresholdReachesMaxShots()
+        {
+            CooldownSound cooldown = EffectScenes.BuildCooldown(1, 2);
+            // Each lone shot after a gap starts a burst; it sounds only when 1 was drawn.
+            for (int i = 0; i < 20; i++)
+            {
+                Host.Run(2f);
+                EffectScenes.Shoot(cooldown.weapon);
+            }
+            Host.Run(2f);
+            Assert.InRange(Count(TakeLog(), "[audio]"), 1, 19);
         }
 
         [Fact]
