@@ -26,7 +26,7 @@ namespace Example
             scenes["bow"] = BowScene.Play;
             scenes["crossbow"] = CrossbowScene.Play;
 
-            List<string> names = new List<string>(args.Length > 0 ? args : new List<string>(scenes.Keys).ToArray());
+            string[] names = args.Length > 0 ? args : new List<string>(scenes.Keys).ToArray();
             foreach (string name in names)
             {
                 Action play;
