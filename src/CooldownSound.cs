@@ -29,6 +29,7 @@ public class CooldownSound : MonoBehaviour
         if (weapon == null)
         {
             Debug.LogError("CooldownSound: Weapon reference is missing. Attach this script to a ClosedBoltWeapon.");
+            enabled = false;
             return;
         }
 

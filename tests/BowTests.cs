@@ -52,10 +52,10 @@ namespace Tests
             m_scene.BringToString();
             Assert.True(Bow.HasNockedArrow);
             Assert.False(Bow.IsStringHeld);
-            Arrow rest = Assert.IsType<Arrow>(m_scene.DrawHand.CurrentInteractable);
-            Assert.NotSame(arrow, rest);
-            Assert.Single(rest.ProxyRounds);
-            Assert.True(rest.IsHeld);
+            Host.Run(Host.Frame);
+            Assert.Same(arrow, m_scene.DrawHand.CurrentInteractable);
+            Assert.Single(arrow.ProxyRounds);
+            Assert.True(arrow.IsHeld);
             Assert.Contains("[buzz] RightHand: BeginInteraction", TakeLog());
         }
 

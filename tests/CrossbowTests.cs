@@ -54,6 +54,18 @@ namespace Tests
         }
 
         [Fact]
+        public void ReDetectingLimbDirectionsMeasuresAReAuthoredLimbAndLeavesItThere()
+        {
+            CrossbowSide side = Crossbow.Sides[1];
+            Assert.Equal(-1f, side.Sign);
+            Quaternion mirrored = Quaternion.AngleAxis(180f, Vector3.up);
+            side.Limb.localRotation = mirrored;
+            Crossbow.DetectLimbSigns();
+            Assert.Equal(mirrored, side.Limb.localRotation);
+            Assert.Equal(1f, side.Sign);
+        }
+
+        [Fact]
         public void LetGoBeforeTheCatchItDriftsBackToRelaxed()
         {
             m_scene.GrabHandle();

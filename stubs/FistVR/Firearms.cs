@@ -76,27 +76,22 @@ namespace FistVR
         public List<ProxyRound> ProxyRounds = new List<ProxyRound>();
 
         /// <summary>
-        /// Makes the first palmed round (the last when not forward) a real round that carries the
-        /// rest, in the hand that held this one; destroyThis destroys this round after.
+        /// Takes one round off a palmed stack: this round becomes the first palmed round (the last
+        /// when not forward) and stays in its hand with the rest; with none palmed, destroyIfEmpty
+        /// destroys it.
         /// </summary>
-        public void CycleToProxy(bool forward, bool destroyThis)
+        public void CycleToProxy(bool forward, bool destroyIfEmpty)
         {
             if (ProxyRounds.Count == 0)
-                return;
-            int index = forward ? 0 : ProxyRounds.Count - 1;
-            GameObject prefab = ProxyRounds[index].ObjectWrapper.GetGameObject();
-            ProxyRounds.RemoveAt(index);
-            FVRFireArmRound next = Object.Instantiate(prefab, transform.position, transform.rotation).GetComponent<FVRFireArmRound>();
-            next.ProxyRounds = ProxyRounds;
-            ProxyRounds = new List<ProxyRound>();
-            if (m_hand != null)
             {
-                FVRViveHand hand = m_hand;
-                hand.ForceSetInteractable(next);
-                next.BeginInteraction(hand);
+                if (destroyIfEmpty)
+                    Object.Destroy(gameObject);
+                return;
             }
-            if (destroyThis)
-                Object.Destroy(gameObject);
+            int index = forward ? 0 : ProxyRounds.Count - 1;
+            ObjectWrapper = ProxyRounds[index].ObjectWrapper;
+            ProxyRounds.RemoveAt(index);
+            UpdateProxyDisplay();
         }
 
         /// <summary>Nothing is drawn in the stand-in, so there is no proxy display to refresh.</summary>

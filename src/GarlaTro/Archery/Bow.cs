@@ -725,7 +725,6 @@ namespace GarlaTro.Archery
                         continue;
                     }
                     arrow.Round.CycleToProxy(true, false);
-                    arrow.ForceBreakInteraction();
                     stackHand = holder;
                     takeWholeArrow = false;
                 }
@@ -738,9 +737,10 @@ namespace GarlaTro.Archery
                 }
 
                 m_round = round;
-                // The held arrow is destroyed. The NockedRound keeps its wrapper so SpawnReal can
-                // recreate it.
-                Object.Destroy(arrow.gameObject);
+                // A single held arrow is destroyed; a stack stays in hand. The NockedRound keeps
+                // its wrapper so SpawnReal can recreate it.
+                if (takeWholeArrow)
+                    Object.Destroy(arrow.gameObject);
                 m_fullDrawBuzzed = false;
 
                 if (drawHand != null && StringGrip != null)

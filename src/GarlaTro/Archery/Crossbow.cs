@@ -148,7 +148,7 @@ namespace GarlaTro.Archery
             }
 
             CacheRestPose();
-            // DetectLimbSigns rotates from LimbRestLocal, so it must run after CacheRestPose.
+            // DetectLimbSigns turns the limbs from their current pose, here the rest pose just cached.
             DetectLimbSigns();
 
             // Starts relaxed, whatever pose the prefab was saved in.
@@ -244,11 +244,12 @@ namespace GarlaTro.Archery
 
                 Vector3 axis = side.Limb.parent.InverseTransformDirection(ArrowRest.up);
                 Vector3 before = side.Tip.position;
-                // A 5 degree test turn from rest; the limb is put back straight after, so only
-                // Sign changes.
-                side.Limb.localRotation = Quaternion.AngleAxis(5f, axis) * side.LimbRestLocal;
+                Quaternion pose = side.Limb.localRotation;
+                // A 5 degree test turn from the limb's current pose; the limb is put back straight
+                // after, so only Sign changes.
+                side.Limb.localRotation = Quaternion.AngleAxis(5f, axis) * pose;
                 float gain = Vector3.Dot(side.Tip.position - before, ArrowRest.forward);
-                side.Limb.localRotation = side.LimbRestLocal;
+                side.Limb.localRotation = pose;
 
                 side.Sign = gain >= 0f ? 1f : -1f;
             }
